@@ -239,4 +239,23 @@ namespace SixerUpdates
         public string engine_version;
         public int update_schema;
     }
+
+    public sealed class SuccessCardData
+    {
+        public string Time;
+        public string From;
+        public string To;
+        public string Train;
+        public string Class;
+        public string Quota;
+        public string Date;
+        public string Gateway;
+        public string Fare;
+    }
+
+    public sealed class CompletedBookingWindow
+    {
+        public IntPtr Handle;
+        public Rectangle Bounds;
+    }
 }
