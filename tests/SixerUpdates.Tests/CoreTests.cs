@@ -2,6 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using SixerUpdates;
 using Xunit;
 
@@ -63,6 +66,29 @@ namespace SixerUpdates.Tests
             zip = Path.Combine(Root, "bad.zip");
             Package package = Core.InspectPackage(zip, Pack(zip, bad));
             Assert.Equal("Invalid Sixer executable.", Assert.Throws<InvalidDataException>(() => Core.Extract(zip, package, Path.Combine(Root, "stage2"))).Message);
+        }
+
+        [Fact]
+        public void DownloadWritesTheServedBytesAndChecksThem()
+        {
+            byte[] served = Enumerable.Range(0, 300000).Select(i => (byte)(i * 7)).ToArray();
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0); probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+            using (HttpListener server = new HttpListener())
+            {
+                server.Prefixes.Add("http://127.0.0.1:" + port + "/");
+                server.Start();
+                Task.Run(() => { while (server.IsListening) { HttpListenerContext c = server.GetContext(); c.Response.ContentLength64 = served.Length; c.Response.OutputStream.Write(served, 0, served.Length); c.Response.Close(); } });
+                Release release = new Release { package_url = "http://127.0.0.1:" + port + "/updates/p.zip", size = served.Length, sha256 = Core.Hash(served) };
+                int last = 0;
+                Core.Download(release, Path.Combine(Root, "p.zip"), percent => last = percent);
+                Assert.Equal(served, File.ReadAllBytes(Path.Combine(Root, "p.zip")));
+                Assert.Equal(100, last);
+                release.sha256 = new string('0', 64);
+                Assert.Equal("Update download checksum does not match.", Assert.Throws<InvalidDataException>(() => Core.Download(release, Path.Combine(Root, "q.zip"), null)).Message);
+                release.size++;
+                Assert.Equal("Incomplete update download.", Assert.Throws<InvalidDataException>(() => Core.Download(release, Path.Combine(Root, "r.zip"), null)).Message);
+            }
         }
 
         [Fact]
