@@ -27,8 +27,7 @@ namespace SixerUpdates.Tests
         public void VerifyEnvelopeRefusesWhatTheCodesKeyDidNotSign()
         {
             Assert.Null(Core.VerifyEnvelope("{\"available\":false}"));
-            Release release = Pack(Path.Combine(Root, "package.zip"), Files());
-            Assert.Equal("Update signature is invalid.", Assert.Throws<InvalidDataException>(() => Core.VerifyEnvelope(ForeignEnvelope(release))).Message);
+            Assert.Equal("Update signature is invalid.", Assert.Throws<InvalidDataException>(() => Core.VerifyEnvelope(ForeignEnvelope(new Release()))).Message);
             Assert.Equal("Release manifest is too large.", Assert.Throws<InvalidDataException>(() => Core.VerifyEnvelope(new string(' ', 65537))).Message);
         }
 
@@ -131,12 +130,10 @@ namespace SixerUpdates.Tests
     public class InstallTests : Scratch
     {
         readonly string job;
-        readonly string before;
 
         public InstallTests()
         {
             File.WriteAllText(Path.Combine(Root, "Sixer.exe"), "MZ old");
-            before = Core.Hash(File.ReadAllBytes(Path.Combine(Root, "Sixer.exe")));
             job = Core.NewJob(Root);
             Release release = Pack(Path.Combine(job, "package.zip"), Files());
             File.WriteAllText(Path.Combine(job, "release.json"), ForeignEnvelope(release));
@@ -146,7 +143,7 @@ namespace SixerUpdates.Tests
         public void ApplyStopsAtTheSignatureAndLeavesTheInstall()
         {
             Assert.Equal("Update signature is invalid.", Assert.Throws<InvalidDataException>(() => Core.Apply(Root, job, null)).Message);
-            Assert.Equal(before, Core.Hash(File.ReadAllBytes(Path.Combine(Root, "Sixer.exe"))));
+            Assert.Equal("MZ old", File.ReadAllText(Path.Combine(Root, "Sixer.exe")));
             Assert.False(File.Exists(Path.Combine(Root, Core.JournalName)));
         }
 

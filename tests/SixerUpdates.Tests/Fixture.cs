@@ -33,8 +33,10 @@ namespace SixerUpdates.Tests
             List<FileSpec> list = files.Select(f => new FileSpec { path = f.Key, sha256 = Core.Hash(Encoding.UTF8.GetBytes(f.Value)), size = Encoding.UTF8.GetByteCount(f.Value) }).ToList();
             using (ZipArchive arc = ZipFile.Open(zip, ZipArchiveMode.Create))
             {
-                foreach (KeyValuePair<string, string> entry in files.Concat(unlisted.Select(n => new KeyValuePair<string, string>(n, "x"))).Concat(new[] { new KeyValuePair<string, string>("sixer-package.json", Core.Serialize(new Package { schema = 1, product = "Sixer", version = "2.4.0", files = list })) }))
-                    using (StreamWriter w = new StreamWriter(arc.CreateEntry(entry.Key).Open())) w.Write(entry.Value);
+                Dictionary<string, string> entries = new Dictionary<string, string>(files);
+                foreach (string name in unlisted) entries[name] = "x";
+                entries["sixer-package.json"] = Core.Serialize(new Package { schema = 1, product = "Sixer", version = "2.4.0", files = list });
+                foreach (KeyValuePair<string, string> entry in entries) using (StreamWriter w = new StreamWriter(arc.CreateEntry(entry.Key).Open())) w.Write(entry.Value);
             }
             return new Release { schema = 1, product = "Sixer", version = "2.4.0", engine_version = "2.4.0", package_url = "https://updates-host.example/updates/sixer-2.4.0.zip", size = new FileInfo(zip).Length, sha256 = Core.HashFile(zip) };
         }
