@@ -281,9 +281,11 @@ public static class Core {
             string envelope = File.ReadAllText(Path.Combine(job, "release.json")); Release r = VerifyEnvelope(envelope);
             if (r == null || VersionOf(r.version) <= VersionOf(CurrentVersion(root))) throw new InvalidDataException("Update is not newer than the installed version.");
             Package package = InspectPackage(Path.Combine(job, "package.zip"), r);
-            string stage = Path.Combine(job, "files"); if (!Directory.Exists(stage)) Extract(Path.Combine(job, "package.zip"), package, stage);
-            // The stage folder may be left over from an earlier run, because Extract is skipped
-            // when it exists. So every staged file is hashed again here.
+            // Extract fills a new side folder that is renamed to the stage folder only once it is
+            // complete, so an extraction that failed partway is done again on the next attempt.
+            string stage = Path.Combine(job, "files"); if (!Directory.Exists(stage)) { string part = stage + "." + Guid.NewGuid().ToString("N") + ".tmp"; Extract(Path.Combine(job, "package.zip"), package, part); Directory.Move(part, stage); }
+            // A complete stage folder may be left over from an earlier run, because Extract is
+            // skipped when it exists. So every staged file is hashed again here.
             foreach (FileSpec s in package.files) { NoLinks(SafePath(stage, s.path)); if (HashFile(SafePath(stage, s.path)) != s.sha256) throw new IOException("Staged file was modified."); NoLinks(SafePath(root, s.path)); }
             DriveInfo drive = new DriveInfo(Path.GetPathRoot(root)); long need = package.files.Sum(x => x.size);
             // Files are both backed up and copied through a temp file, hence twice the size plus
