@@ -298,9 +298,11 @@ public static class Core {
                 // after every other file has been copied; OrderBy is stable, so the other files
                 // keep their package order.
                 foreach (FileSpec s in package.files.OrderBy(x => x.path == "sixer-version.json" ? 1 : 0)) {
-                    string dest = SafePath(root, s.path), backup = SafePath(Path.Combine(job, "backup"), s.path); NoLinks(dest);
+                    string dest = SafePath(root, s.path), backup = SafePath(Path.Combine(job, "backup"), s.path); NoLinks(dest); NoLinks(backup);
                     Step step = new Step { path = s.path, new_sha256 = s.sha256, existed = File.Exists(dest) };
-                    if (step.existed) { step.old_sha256 = HashFile(dest); Directory.CreateDirectory(Path.GetDirectoryName(backup)); File.Copy(dest, backup, false); if (HashFile(backup) != step.old_sha256) throw new IOException("Backup verification failed."); }
+                    // A backup left by an earlier failed attempt of this job is overwritten: Recover
+                    // above has already settled any journal that still needed it.
+                    if (step.existed) { step.old_sha256 = HashFile(dest); Directory.CreateDirectory(Path.GetDirectoryName(backup)); File.Copy(dest, backup, true); if (HashFile(backup) != step.old_sha256) throw new IOException("Backup verification failed."); }
                     // The journal is saved before the destination is touched. After a crash,
                     // Recover then knows about every file that may already have been overwritten.
                     journal.steps.Add(step); AtomicText(durable, Serialize(journal));
