@@ -1,21 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
 using System.Runtime.InteropServices;
-using System.Diagnostics.CodeAnalysis;
 using System.Drawing;
 using System.Globalization;
-using System.Linq;
-using System.Media;
-using System.Runtime.CompilerServices;
-using System.Diagnostics.Eventing.Reader;
 using System.Text.RegularExpressions;
-using System.Web;
 using System.Windows.Automation;
-using System.Windows.Forms;
-using Microsoft.Win32;
-using System.Web.Script.Serialization;
-using System.Runtime.InteropServices.ComTypes;
 
 namespace SixerUpdates
 {
