@@ -19,7 +19,7 @@ namespace SixerUpdates
 
         public static bool TryReadLocal(IEnumerable<string> source, out SuccessCardData data)
         {
-            data = null; string time = null, from = null, to = null, train = null, pc = null, quota = null, date = null, gateway = null, fare = null; bool confirmed = false;
+            data = null; string time = null, from = null, to = null, train = null, travelClass = null, quota = null, date = null, gateway = null, fare = null; bool confirmed = false;
             foreach (string raw in source)
             {
                 // Collapsing whitespace lets the StartsWith tests and the anchored route pattern
@@ -35,7 +35,7 @@ namespace SixerUpdates
                 // matching row overwrites an earlier one, as the time, fare and gateway rows also
                 // do.
                 Match route = Regex.Match(row, @"^(?<from>[A-Z0-9]{1,12})\s*[-→]\s*(?<to>[A-Z0-9]{1,12})\s+(?<train>\d{5})\s+(?<class>[A-Z0-9]+):(?<quota>[A-Z0-9]+)\s+(?<date>\d{2}-\d{2})$", RegexOptions.IgnoreCase);
-                if (route.Success) { from = route.Groups["from"].Value; to = route.Groups["to"].Value; train = route.Groups["train"].Value; pc = route.Groups["class"].Value; quota = route.Groups["quota"].Value; date = route.Groups["date"].Value; }
+                if (route.Success) { from = route.Groups["from"].Value; to = route.Groups["to"].Value; train = route.Groups["train"].Value; travelClass = route.Groups["class"].Value; quota = route.Groups["quota"].Value; date = route.Groups["date"].Value; }
                 // The fare is the amount at the end of the row after the last pipe, with an
                 // optional rupee sign. "| ₹ 1,234.50" gives "1,234.50", and the commas are kept.
                 if (row.StartsWith("AVL-", StringComparison.OrdinalIgnoreCase)) { Match money = Regex.Match(row, @"\|\s*(?:₹\s*)?(?<fare>\d[\d,]*(?:\.\d{1,2})?)\s*$"); if (money.Success) fare = money.Groups["fare"].Value; }
@@ -46,7 +46,7 @@ namespace SixerUpdates
             // From, To, Class, Quota and Date may still be null here. Only these five checks
             // decide success, and data stays null on failure.
             if (!confirmed || time == null || train == null || fare == null || string.IsNullOrEmpty(gateway)) return false;
-            data = new SuccessCardData { Time = time, From = from, To = to, Train = train, Class = pc, Quota = quota, Date = date, Gateway = gateway, Fare = fare };
+            data = new SuccessCardData { Time = time, From = from, To = to, Train = train, Class = travelClass, Quota = quota, Date = date, Gateway = gateway, Fare = fare };
             return true;
         }
 
